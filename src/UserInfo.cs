@@ -1,0 +1,8 @@
+namespace LastFMPPC
+{
+	public class UserInfo
+	{
+		public string username = "";
+		public string password = "";
+	}
+}
