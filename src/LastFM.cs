@@ -54,8 +54,8 @@ namespace LastFMPPC
 		private Thread streamingThread = null;
 		private Thread playingThread = null;
 
-		private const string host = "ws.audioscrobbler.com";
-		private const string port = "80";
+		private static readonly string host = Environment.GetEnvironmentVariable("LASTFM_HOST") ?? "ws.audioscrobbler.com";
+		private static readonly string port = Environment.GetEnvironmentVariable("LASTFM_PORT") ?? "80";
 		private const string version = "0.0.1";
 		private const string platform = "windows";
 		private const int streamingUnit = 4000;
