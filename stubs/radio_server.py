@@ -4,7 +4,7 @@ track and album from each file's ID3v1 tag.
 Usage: python3 stubs/radio_server.py --port PORT --user NAME --password PASS FOLDER"""
 import argparse, hashlib, os, re, secrets, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, unquote, urlsplit
+from urllib.parse import parse_qs, urlsplit
 
 RATE = 16000  # bytes a second at 128 kbit/s
 CHUNK = RATE // 10
@@ -64,7 +64,7 @@ class Handler(BaseHTTPRequestHandler):
                     session.next()
             self.answer(response="OK")
         elif url.path == "/radio/adjust.php":
-            station = re.fullmatch(r"lastfm://artist/(.+)/similarartists", unquote(query.get("url", "")))
+            station = re.fullmatch(r"lastfm://artist/(.+)/similarartists", query.get("url", ""))
             chosen = [t for t in tracks if station and t["artist"].lower() == station.group(1).lower()]
             if session is None or not chosen:
                 return self.answer(response="FAILED", error="No such station")
