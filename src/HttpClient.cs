@@ -27,9 +27,9 @@ namespace LastFMPPC
 
 		public void Req(string path)
 		{
+			SocketConnection sc = new SocketConnection(host, port);
 			try
 			{
-				SocketConnection sc = new SocketConnection(host, port);
 				sc.Connect();
 				sc.Send("GET " + path + " HTTP/1.0\r\n");
 				sc.Send("Host: " + host + "\r\n");
@@ -50,7 +50,6 @@ namespace LastFMPPC
 				{
 					body.Write(buffer, 0, size);
 				}
-				sc.Close();
 				response = new List<string>(Encoding.UTF8.GetString(body.ToArray()).Replace("\r", "").Split('\n'));
 			}
 			catch (LastException e)
@@ -60,6 +59,10 @@ namespace LastFMPPC
 			catch (Exception e)
 			{
 				throw new LastException("HttpClient.Req: " + e.Message);
+			}
+			finally
+			{
+				sc.Close();
 			}
 		}
 	}

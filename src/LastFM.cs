@@ -164,12 +164,13 @@ namespace LastFMPPC
 
 		private void StreamingProc()
 		{
+			SocketConnection sc = null;
 			try
 			{
 				State = LastFMState.Connecting;
 
 				HttpClient hc = new HttpClient(host, LastFM.port);
-				hc.Req("/radio/handshake.php?version=" + version + "&platform=" + platform + "&username=" + name + "&passwordmd5=" + passwordMd5);
+				hc.Req("/radio/handshake.php?version=" + version + "&platform=" + platform + "&username=" + Uri.EscapeDataString(name) + "&passwordmd5=" + passwordMd5);
 				Dictionary<string, string> d = ParseResponse(hc.Response);
 				if (!d.ContainsKey("session"))
 				{
@@ -203,9 +204,9 @@ namespace LastFMPPC
 					port = int.Parse(st2[1]);
 				}
 
-				SocketConnection sc = new SocketConnection(st2[0], port);
+				sc = new SocketConnection(st2[0], port);
 				sc.Connect();
-				sc.Send("GET /" + st[3] + " HTTP/1.0\r\n");
+				sc.Send("GET /" + string.Join("/", st, 3, st.Length - 3) + " HTTP/1.0\r\n");
 				sc.Send("Host: " + st2[0] + "\r\n");
 				sc.Send("\r\n");
 				//get response
@@ -241,8 +242,6 @@ namespace LastFMPPC
 						put += putted;
 					}
 				}
-
-				sc.Close();
 			}
 			catch (LastException e)
 			{
@@ -253,6 +252,13 @@ namespace LastFMPPC
 			{
 				Error("LastFM.ConnectProc: " + e.Message);
 				State = LastFMState.Error;
+			}
+			finally
+			{
+				if (sc != null)
+				{
+					sc.Close();
+				}
 			}
 		}
 
@@ -484,7 +490,7 @@ namespace LastFMPPC
 					{
 						if (ss.Length > 2)
 						{
-							ss[1] += "=" + ss[2];
+							ss[1] = s.Substring(ss[0].Length + 1);
 						}
 						d.Add(ss[0], ss[1]);
 					}

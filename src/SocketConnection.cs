@@ -49,7 +49,10 @@ namespace LastFMPPC
 
 		public void Close()
 		{
-			client.Close();
+			if (client != null)
+			{
+				client.Close();
+			}
 		}
 	}
 }

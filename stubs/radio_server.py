@@ -2,7 +2,7 @@
 It streams the .mp3 files of FOLDER, in name order, round and round at 128 kbit/s, and reads artist,
 track and album from each file's ID3v1 tag.
 Usage: python3 stubs/radio_server.py --port PORT --user NAME --password PASS FOLDER"""
-import argparse, hashlib, os, re, secrets, threading, time
+import argparse, base64, hashlib, os, re, secrets, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
@@ -48,7 +48,7 @@ class Handler(BaseHTTPRequestHandler):
         if url.path == "/radio/handshake.php":
             if query.get("username") != args.user or query.get("passwordmd5", "").lower() != hashlib.md5(args.password.encode()).hexdigest():
                 return self.answer(session="FAILED")
-            key = secrets.token_hex(16)
+            key = base64.urlsafe_b64encode(secrets.token_bytes(16)).decode()
             sessions[key] = Session(tracks)
             self.answer(session=key, stream_url="http://%s:%d/%s" % (host, args.port, key), base_url=host, base_path="/radio")
         elif url.path == "/radio/control.php":

@@ -17,25 +17,40 @@ namespace LastFMPPC.Tests
 	{
 		public readonly string Log = Path.GetTempFileName();
 		private Process process;
+		private ProcessStartInfo start;
+		private int port;
 
 		public RadioServer()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			string root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(root, "stubs")))
 			{
 				root = Path.GetDirectoryName(root.TrimEnd('/'));
 			}
-			ProcessStartInfo start = new ProcessStartInfo("python3", "stubs/radio_server.py --port " + port + " --user alice --password secret stubs/music");
+			start = new ProcessStartInfo("python3", "stubs/radio_server.py --port " + port + " --user alice --password secret stubs/music");
 			start.WorkingDirectory = root;
 			start.UseShellExecute = false;
-			process = Process.Start(start);
 			Environment.SetEnvironmentVariable("LASTFM_HOST", "localhost");
 			Environment.SetEnvironmentVariable("LASTFM_PORT", port.ToString());
 			Environment.SetEnvironmentVariable("MP3PLAYA_LOG", Log);
+			Start();
+		}
+
+		// Stopping the server closes every stream; it comes back on the same port.
+		public void Restart()
+		{
+			process.Kill();
+			process.WaitForExit();
+			Start();
+		}
+
+		private void Start()
+		{
+			process = Process.Start(start);
 			LastFMTests.Until(delegate
 			{
 				try
@@ -115,6 +130,15 @@ namespace LastFMPPC.Tests
 				Assert.Equal(new[] { LastFMState.Connecting, LastFMState.Connected, LastFMState.Buffering, LastFMState.Playing }, states.Distinct().ToArray());
 			}
 			Assert.Empty(errors);
+		}
+
+		[Fact]
+		public void StreamClosedByTheServerEndsInError()
+		{
+			Play();
+			server.Restart();
+			Until(() => lastFM.LastFMState == LastFMState.Error);
+			Assert.Contains("LastFM.ConnectProc: Streaming server closed the connection!", errors);
 		}
 
 		[Fact]
