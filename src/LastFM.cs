@@ -231,6 +231,10 @@ namespace LastFMPPC
 				while (!quit)
 				{
 					int size = sc.Read(streamingBuffer, streamingBuffer.Length, 0);
+					if (size == 0)
+					{
+						throw new LastException("LastFM.ConnectProc: Streaming server closed the connection!");
+					}
 					int put = 0;
 					while (put < size && !quit)
 					{
@@ -275,12 +279,12 @@ namespace LastFMPPC
 						if (gotted > 0)
 						{
 							Mp3Playa.Enqueue(playingBuffer, gotted);
-							if (!quit)
+							if (!quit && state == LastFMState.Playing)
 							{
 								State = LastFMState.Playing;
 							}
 						}
-						if (ringbuffer.Load < 10 && !quit)
+						if (ringbuffer.Load < 10 && !quit && state == LastFMState.Playing)
 						{
 							State = LastFMState.Buffering;
 						}
