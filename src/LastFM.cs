@@ -192,12 +192,12 @@ namespace LastFMPPC
 				baseUrl = d["base_url"];
 				basePath = d["base_path"];
 
-				string[] st = streamUrl.Split("/".ToCharArray());
+				string[] st = streamUrl.Split('/');
 				if (st.Length < 4)
 				{
 					throw new LastException("LastFM.ConnectProc: Invalid streaming url!");
 				}
-				string[] st2 = st[2].Split(":".ToCharArray());
+				string[] st2 = st[2].Split(':');
 				int port = 80;
 				if (st2.Length >= 2)
 				{
@@ -489,7 +489,7 @@ namespace LastFMPPC
 				Dictionary<string, string> d = new Dictionary<string, string>();
 				foreach (string s in list)
 				{
-					string[] ss = s.Split("=".ToCharArray());
+					string[] ss = s.Split('=');
 					if (ss.Length >= 2 && !d.ContainsKey(ss[0]))
 					{
 						if (ss.Length > 2)
