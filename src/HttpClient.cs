@@ -35,8 +35,8 @@ namespace LastFMPPC
 				sc.Send("Host: " + host + "\r\n");
 				sc.Send("\r\n");
 				string status = sc.ReadLine();
-				string[] st = status.Split(' ');
-				if (st.Length < 2 || st[1] != "200")
+				string[] statusParts = status.Split(' ');
+				if (statusParts.Length < 2 || statusParts[1] != "200")
 				{
 					throw new LastException("HttpClient.Req: " + status);
 				}

@@ -192,22 +192,22 @@ namespace LastFMPPC
 				baseUrl = d["base_url"];
 				basePath = d["base_path"];
 
-				string[] st = streamUrl.Split('/');
-				if (st.Length < 4)
+				string[] urlParts = streamUrl.Split('/');
+				if (urlParts.Length < 4)
 				{
 					throw new LastException("LastFM.ConnectProc: Invalid streaming url!");
 				}
-				string[] st2 = st[2].Split(':');
+				string[] hostParts = urlParts[2].Split(':');
 				int port = 80;
-				if (st2.Length >= 2)
+				if (hostParts.Length >= 2)
 				{
-					port = int.Parse(st2[1]);
+					port = int.Parse(hostParts[1]);
 				}
 
-				sc = new SocketConnection(st2[0], port);
+				sc = new SocketConnection(hostParts[0], port);
 				sc.Connect();
-				sc.Send("GET /" + string.Join("/", st, 3, st.Length - 3) + " HTTP/1.0\r\n");
-				sc.Send("Host: " + st2[0] + "\r\n");
+				sc.Send("GET /" + string.Join("/", urlParts, 3, urlParts.Length - 3) + " HTTP/1.0\r\n");
+				sc.Send("Host: " + hostParts[0] + "\r\n");
 				sc.Send("\r\n");
 				//get response
 				List<string> header = new List<string>();
